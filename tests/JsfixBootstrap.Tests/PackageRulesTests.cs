@@ -13,6 +13,12 @@ public sealed class PackageRulesTests : IDisposable
 {
     private readonly string work = Directory.CreateTempSubdirectory("package-").FullName;
 
+    // The machine install layout that the commit tests share.
+    private string App => Path.Combine(work, "machine", "app");
+    private string RollbackRoot => Path.Combine(work, "machine", "rollback");
+    private string VersionFile => Path.Combine(work, "machine", "version.txt");
+    private string HighestFile => Path.Combine(work, "machine", "highest-version.txt");
+
     public void Dispose() => Directory.Delete(work, true);
 
     /// <summary>Writes a payload tree holding every required file; the executable is this test assembly.</summary>
@@ -142,40 +148,31 @@ public sealed class PackageRulesTests : IDisposable
     [Fact]
     public void CommitInstallsThenUpgradesWithRollbackCopy()
     {
-        var app = Path.Combine(work, "machine", "app");
-        var rollbackRoot = Path.Combine(work, "machine", "rollback");
-        var versionFile = Path.Combine(work, "machine", "version.txt");
-        var highestFile = Path.Combine(work, "machine", "highest-version.txt");
-
-        var first = UpdatePackagePolicy.CommitStagedApplication(WritePayload("stage1"), app, rollbackRoot, versionFile, highestFile, "1.0.0");
+        var first = UpdatePackagePolicy.CommitStagedApplication(WritePayload("stage1"), App, RollbackRoot, VersionFile, HighestFile, "1.0.0");
         Assert.Equal("", first);
         Assert.False(Directory.Exists(Path.Combine(work, "stage1")));
-        Assert.True(File.Exists(Path.Combine(app, "JustSayNotFIX.exe")));
-        Assert.Equal("1.0.0", File.ReadAllText(versionFile));
-        Assert.Equal("1.0.0", File.ReadAllText(highestFile));
+        Assert.True(File.Exists(Path.Combine(App, "JustSayNotFIX.exe")));
+        Assert.Equal("1.0.0", File.ReadAllText(VersionFile));
+        Assert.Equal("1.0.0", File.ReadAllText(HighestFile));
 
-        var rollback = UpdatePackagePolicy.CommitStagedApplication(WritePayload("stage2"), app, rollbackRoot, versionFile, highestFile, "1.1.0");
-        Assert.Equal(rollbackRoot, Path.GetDirectoryName(rollback));
+        var rollback = UpdatePackagePolicy.CommitStagedApplication(WritePayload("stage2"), App, RollbackRoot, VersionFile, HighestFile, "1.1.0");
+        Assert.Equal(RollbackRoot, Path.GetDirectoryName(rollback));
         Assert.True(File.Exists(Path.Combine(rollback, "JustSayNotFIX.exe")));
-        Assert.Equal("1.1.0", File.ReadAllText(versionFile));
-        Assert.Equal("1.1.0", File.ReadAllText(highestFile));
+        Assert.Equal("1.1.0", File.ReadAllText(VersionFile));
+        Assert.Equal("1.1.0", File.ReadAllText(HighestFile));
     }
 
     [Fact]
     public void CommitRefusesOlderReleaseAndLeavesInstallAsItWas()
     {
-        var app = Path.Combine(work, "machine", "app");
-        var rollbackRoot = Path.Combine(work, "machine", "rollback");
-        var versionFile = Path.Combine(work, "machine", "version.txt");
-        var highestFile = Path.Combine(work, "machine", "highest-version.txt");
-        UpdatePackagePolicy.CommitStagedApplication(WritePayload("stage1"), app, rollbackRoot, versionFile, highestFile, "2.0.0");
-        File.WriteAllText(Path.Combine(app, "marker.txt"), "installed");
+        UpdatePackagePolicy.CommitStagedApplication(WritePayload("stage1"), App, RollbackRoot, VersionFile, HighestFile, "2.0.0");
+        File.WriteAllText(Path.Combine(App, "marker.txt"), "installed");
 
         Assert.Throws<InvalidDataException>(() => UpdatePackagePolicy.CommitStagedApplication(
-            WritePayload("stage2"), app, rollbackRoot, versionFile, highestFile, "1.9.0"));
-        Assert.Equal("installed", File.ReadAllText(Path.Combine(app, "marker.txt")));
-        Assert.Equal("2.0.0", File.ReadAllText(versionFile));
-        Assert.Equal("2.0.0", File.ReadAllText(highestFile));
+            WritePayload("stage2"), App, RollbackRoot, VersionFile, HighestFile, "1.9.0"));
+        Assert.Equal("installed", File.ReadAllText(Path.Combine(App, "marker.txt")));
+        Assert.Equal("2.0.0", File.ReadAllText(VersionFile));
+        Assert.Equal("2.0.0", File.ReadAllText(HighestFile));
     }
 
     [Theory]
