@@ -182,7 +182,8 @@ internal static class AuthenticodeVerifier
             uint result = WinVerifyTrust(new IntPtr(-1), GenericVerifyV2, ref data);
             if (result != 0) throw new InvalidDataException($"The file has no valid Authenticode signature (0x{result:X8}).");
             // The certificate is read only after the signature chain has been accepted.
-            return new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
+            using X509Certificate signerCertificate = X509Certificate.CreateFromSignedFile(path);
+            return new X509Certificate2(signerCertificate);
         }
         finally
         {
