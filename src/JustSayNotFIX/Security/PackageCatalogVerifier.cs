@@ -127,9 +127,9 @@ internal static class PackageCatalogVerifier {
       var directoryCasings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
       string? previous = null;
       foreach (var item in filesElement.EnumerateArray()) {
-        // Same 4096-entry cap as EnumeratePayload, so any catalog that parses can also match a
-        // real tree.
-        if (files.Count >= 4096)
+        // Same entry cap as EnumeratePayload, so any catalog that parses can also match a real
+        // tree.
+        if (files.Count >= UpdatePackagePolicy.MaxEntries)
           throw new InvalidDataException("The package catalog contains too many entries.");
         RequireExactProperties(item, "path", "size", "sha256");
         string path = item.GetProperty("path").GetString() ?? "";
@@ -150,10 +150,10 @@ internal static class PackageCatalogVerifier {
         previous = path;
 
         var sizeElement = item.GetProperty("size");
-        // 536870912 bytes is 512 MiB, the same per-file limit that EnumeratePayload applies.
-        // TryGetInt64 rejects fractions and exponents that do not fit a long.
+        // The same per-file limit that EnumeratePayload applies. TryGetInt64 rejects fractions and
+        // exponents that do not fit a long.
         if (sizeElement.ValueKind != JsonValueKind.Number || !sizeElement.TryGetInt64(out long size) ||
-            size < 0 || size > 536870912L)
+            size < 0 || size > UpdatePackagePolicy.MaxSingleFileBytes)
           throw new InvalidDataException("A package catalog file size is invalid.");
         string sha256 = item.GetProperty("sha256").GetString() ?? "";
         if (!IsLowerSha256(sha256))
@@ -384,7 +384,7 @@ internal static class PackageCatalogVerifier {
       var info = new FileInfo(path);
       // The hash covers whatever the stream reads. The size comes from FileInfo taken beforehand,
       // and both must match the catalog.
-      if (info.Length < 0 || info.Length > 536870912L)
+      if (info.Length < 0 || info.Length > UpdatePackagePolicy.MaxSingleFileBytes)
         throw new InvalidDataException("A package file exceeds the catalog safety limit.");
       using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
       files.Add(new CatalogFile(relative, info.Length, Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant()));
@@ -392,7 +392,7 @@ internal static class PackageCatalogVerifier {
     // The ordinal sort makes the order independent of how the file system enumerates, matching the
     // catalog order rule.
     files.Sort((left, right) => StringComparer.Ordinal.Compare(left.Path, right.Path));
-    if (files.Count == 0 || files.Count > 4096)
+    if (files.Count == 0 || files.Count > UpdatePackagePolicy.MaxEntries)
       throw new InvalidDataException("The package payload file count is outside the safety limit.");
     return files;
   }
@@ -400,14 +400,14 @@ internal static class PackageCatalogVerifier {
   private static void ValidateCatalogPath(string value) {
     // Paths must be ASCII, NFC, relative and at most 240 characters, using '/' as the only
     // separator. A ':' is refused, which excludes drive letters and alternate data streams.
-    if (string.IsNullOrWhiteSpace(value) || value.Length > 240 ||
+    if (string.IsNullOrWhiteSpace(value) || value.Length > UpdatePackagePolicy.MaxPathLength ||
         value.Any(character => !char.IsAscii(character) || char.IsControl(character)) ||
         value.Contains('\\') || value != value.Normalize(NormalizationForm.FormC) ||
         value.StartsWith('/') || value.EndsWith('/') || value.Contains(':')) {
       throw new InvalidDataException("The package catalog contains an invalid path.");
     }
     var segments = value.Split('/');
-    if (segments.Length > 32 || segments.Any(segment =>
+    if (segments.Length > UpdatePackagePolicy.MaxPathDepth || segments.Any(segment =>
           segment.Length == 0 || segment == "." || segment == ".." ||
           segment.EndsWith(' ') || segment.EndsWith('.') ||
           segment.IndexOfAny(['<', '>', '"', '|', '?', '*']) >= 0 ||
