@@ -218,7 +218,6 @@ internal static class PackageCatalogVerifier {
     byte[] trustedPublisherKeyId,
     bool verifyCertificateChain) {
     SignedCms cms;
-    X509Certificate2? certificate;
     try {
       cms = new SignedCms(new ContentInfo(content), detached: true);
       cms.Decode(signature);
@@ -230,8 +229,8 @@ internal static class PackageCatalogVerifier {
     if (!cms.Detached || cms.ContentInfo.ContentType.Value != CmsDataOid || cms.SignerInfos.Count != 1)
       throw new InvalidDataException("The package catalog must have exactly one detached CMS signer.");
     var signer = cms.SignerInfos[0];
-    certificate = signer.Certificate ??
-                  throw new InvalidDataException("The package catalog signer certificate is missing.");
+    X509Certificate2 certificate = signer.Certificate ??
+      throw new InvalidDataException("The package catalog signer certificate is missing.");
     if (signer.DigestAlgorithm.Value != Sha256Oid)
       throw new InvalidDataException("The package catalog signer must use SHA-256.");
     ValidateSigningKey(certificate);

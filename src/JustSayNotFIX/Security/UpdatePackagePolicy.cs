@@ -283,8 +283,7 @@ internal static class UpdatePackagePolicy
     // The three-component release identity must equal the executable's first three version fields.
     public static void ValidateApplicationVersion(string root, string expectedVersion)
     {
-        var executable = Path.Combine(root, "JustSayNotFIX.exe");
-        ValidateExecutableVersion(executable, expectedVersion);
+        ValidateExecutableVersion(Path.Combine(root, InstallSecurity.ApplicationExecutableName), expectedVersion);
     }
 
     public static void ValidateExecutableVersion(string executablePath, string expectedVersion)
@@ -316,8 +315,7 @@ internal static class UpdatePackagePolicy
         // Version state is at most 256 bytes, so a damaged or oversized file cannot be read into
         // memory.
         if (info.Length > 256) throw new InvalidDataException("Update version state is oversized.");
-        var text = File.ReadAllText(path).Trim();
-        return text;
+        return File.ReadAllText(path).Trim();
     }
     public static string CommitStagedApplication(string stagedDirectory, string applicationDirectory,
         string rollbackRoot, string versionFile, string highestVersionFile, string version)
